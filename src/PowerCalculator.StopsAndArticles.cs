@@ -22,7 +22,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
 				var itemsList = RSStopItem.GetRSStopItemsInIntervalList(unit.ProducingUnit, startDate, endDate, 0, false, true, false, false, false);
 
 				List<StopDataItem> stopData = new List<StopDataItem>();
-				Series<DateTime, double> tempSeries = this.CreateTimeSerie(unit.KiloWattHourValues);
+				Series<DateTime, double> kWhSerie = this.CreateTimeSerie(unit.KiloWattHourValues);
 
 				foreach (RSStopItem item in itemsList)
 				{
@@ -35,13 +35,13 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
 						StopCodeName = item.StopReasonCaption
 					};
 
-					var tempSerie = tempSeries.Between(item.IntervalStart, item.IntervalEnd);
+					var stopSerie = kWhSerie.Between(item.IntervalStart, item.IntervalEnd);
 
-					var stopKwh = tempSerie.Sum();
+					var stopKwh = stopSerie.Sum();
 					// Series multiplication pairs values by timestamp, so only readings whose time
 					// also exists in the price series add to the cost.
-					var stopCost = (this.priceSerie * tempSerie).Sum();
-					var stopEmission = (this.co2efactorsSerie * tempSerie).Sum();
+					var stopCost = (this.priceSerie * stopSerie).Sum();
+					var stopEmission = (this.co2efactorsSerie * stopSerie).Sum();
 					
 					// A sum that comes back NaN is stored as zero, so one empty stop cannot turn
 					// the unit and group totals into NaN.
@@ -98,7 +98,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
 		{
 			foreach (ProducingUnitPowerData unit in this.data.ProducingUnitData)
 			{
-				Series<DateTime, double> tempSeries = this.CreateTimeSerie(unit.KiloWattHourValues);
+				Series<DateTime, double> kWhSerie = this.CreateTimeSerie(unit.KiloWattHourValues);
 				List<ArticleData> articleItems = new List<ArticleData>();
 
 				foreach(PreparedIntervalDataItem interval in unit.OEEIntervals)
@@ -110,23 +110,23 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
 					// to the interval total.
 					double part = 1.0 / interval.WorkTimes.Count;		// split worktime and possibly more than one article to get value per article.
 
-					var tempSerie = tempSeries.Between(interval.IntervalStart, interval.IntervalEnd);
+					var intervalSerie = kWhSerie.Between(interval.IntervalStart, interval.IntervalEnd);
 					
-					if (tempSerie.IsEmpty)
+					if (intervalSerie.IsEmpty)
 					{
 						// No sample falls inside a short interval, so the last reading before its
 						// start stands in for it, scaled by the interval length in minutes.
 						// Example: a reading of 2.0 and a 90 second interval give 2.0 * 90 / 60 =
 						// 3.0. With no reading before the start, LastKey throws.
-						var key = tempSeries.Before(interval.IntervalStart).LastKey();
-						var value = tempSeries[key] * (interval.IntervalEnd - interval.IntervalStart).TotalSeconds / 60;
+						var key = kWhSerie.Before(interval.IntervalStart).LastKey();
+						var value = kWhSerie[key] * (interval.IntervalEnd - interval.IntervalStart).TotalSeconds / 60;
 
-						tempSerie = new Series<DateTime,double>(new[] {new KeyValuePair<DateTime, double>(key,value)});
+						intervalSerie = new Series<DateTime,double>(new[] {new KeyValuePair<DateTime, double>(key,value)});
 					}
 
-					double TotalKwh = tempSerie.Sum() * part;
-					double TotalEmission = (tempSerie*co2efactorsSerie).Sum() * part;
-					double TotalCost = (tempSerie*priceSerie).Sum() * part;
+					double TotalKwh = intervalSerie.Sum() * part;
+					double TotalEmission = (intervalSerie*co2efactorsSerie).Sum() * part;
+					double TotalCost = (intervalSerie*priceSerie).Sum() * part;
 
 					double WasteTotalKwh = 0;
 					double WasteTotalCost = 0;
