@@ -249,7 +249,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
 			return series.Between(startKey, endKey);
 		}
 
-		private Series<DateTime, double> ResampleToTimePeriod2(Series<DateTime,double> series, TimeSpan period, Lookup lookup)
+		private Series<DateTime, double> SumToTimePeriod(Series<DateTime,double> series, TimeSpan period, Lookup lookup)
 		{
 			List<DateTime> groups = GenerateTimeGroups(series.FirstKey(), series.LastKey(), period);
 

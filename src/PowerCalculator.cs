@@ -95,7 +95,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model {
                     .Concat(CreateEmptyList(startDate, endDate, sample))
                     .GroupBy(x => x.Time)
                     .Select(x => new DataLogValue(x.Key, x.Sum(y => y.Value) / 1000));
-                var kWh = ResampleToTimePeriod2(CreateTimeSerie(values), sample, Lookup.Exact);
+                var kWh = SumToTimePeriod(CreateTimeSerie(values), sample, Lookup.Exact);
                 powerSourceData.Add(new ProducingUnitPowerData() { ProducingUnit = source.ProducingUnit, KiloWattHourValues = CreateValueList(kWh) });
             }
         }
