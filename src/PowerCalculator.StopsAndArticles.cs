@@ -153,11 +153,11 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
 					
 						articleItems.Add(new ArticleData()
 										 {
-											ID = (Guid)article.ID,
+											ID = article.ID,
 											Start = interval.IntervalStart,
 											End = interval.IntervalEnd,
-											ArticleName = (string)article.Name,
-											ArticleNumber = (string)article.ArticleNumber,
+											ArticleName = article.Name,
+											ArticleNumber = article.ArticleNumber,
 											TotalkWh = TotalKwh,
 											TotalCostkWh = TotalCost,
 											TotalEmissionkWh = TotalEmission,
